@@ -172,6 +172,9 @@ namespace CSR
                 case "nistP256": return "secp256r1";
                 case "nistP384": return "secp384r1";
                 case "nistP521": return "secp521r1";
+                case "ECDSA_P256": return "secp256r1";
+                case "ECDSA_P384": return "secp384r1";
+                case "ECDSA_P521": return "secp521r1";
                 default: return netCurveName; 
             }
         }

@@ -21,6 +21,8 @@ namespace RSACryptoConsoleApp
     {
         static void Main(string[] args)
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
             // With no arguments the program exits silently and writes no output.
             if (args.Length == 0)
             {

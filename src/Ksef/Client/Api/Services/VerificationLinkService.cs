@@ -143,7 +143,7 @@ namespace KSeF.Client.Api.Services
 
 
                     // 3. Utworzenie obiektu RSA (np. RSACng)
-                    var rsa = new RSACng();
+                    var rsa = RSA.Create();
                     rsa.ImportParameters(rsaParams);
 
                     rsaPrivateKey = rsa;
