@@ -8,12 +8,11 @@ using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Xml;
 using Ksef.Auth;
+using Microsoft.IdentityModel.Tokens;
 using SkiaSharp;
 using szyfruj2;
 using Xunit;
-using ZXing;
 using ZXing.Common;
-using ZXing.QrCode;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -50,12 +49,23 @@ namespace RSACryptoConsoleApp.Tests
             return output.ToString();
         }
 
+        // Samples the module grid: QRCoder's matrix has a 4-module quiet zone and QrCodeService stretches it
+        // over the whole image, so the top-left finder pattern ends 11 modules in. ZXing's own detector
+        // misses some of the dense, fractionally scaled codes.
         private static string ReadQr(byte[] image)
         {
-            using var bitmap = SKBitmap.Decode(image).Copy(SKColorType.Bgra8888);
-            var source = new RGBLuminanceSource(bitmap.Bytes, bitmap.Width, bitmap.Height, RGBLuminanceSource.BitmapFormat.BGRA32);
-            return new QRCodeReader().decode(new BinaryBitmap(new HybridBinarizer(source)),
-                new System.Collections.Generic.Dictionary<DecodeHintType, object> { [DecodeHintType.TRY_HARDER] = true }).Text;
+            using var bitmap = SKBitmap.Decode(image);
+            bool Dark(double x, double y) => bitmap.GetPixel((int)x, (int)y).Red < 128;
+            int start = 0, finder = 0;
+            while (!Dark(start, start)) start++;
+            while (Dark(start + finder, start + 1)) finder++;
+            int modules = (int)Math.Round((11.0 * bitmap.Width / (start + finder) - 25) / 4) * 4 + 25;
+            double scale = (double)bitmap.Width / modules;
+            var matrix = new BitMatrix(modules - 8);
+            for (int y = 0; y < modules - 8; y++)
+                for (int x = 0; x < modules - 8; x++)
+                    matrix[x, y] = Dark((x + 4.5) * scale, (y + 4.5) * scale);
+            return new ZXing.QrCode.Internal.Decoder().decode(matrix, null).Text;
         }
 
         private static X509Certificate2 SelfSigned(ECDsa key) =>
@@ -85,12 +95,12 @@ namespace RSACryptoConsoleApp.Tests
 
             var references = signedInfo.SelectNodes("ds:Reference", ns).Cast<XmlElement>().ToList();
             Assert.Equal(2, references.Count);
+            var unsigned = new XmlDocument { PreserveWhitespace = true };
+            unsigned.LoadXml(xml);
+            unsigned.DocumentElement.RemoveChild(unsigned.DocumentElement.LastChild);
             foreach (var reference in references)
             {
                 string uri = reference.GetAttribute("URI");
-                var unsigned = new XmlDocument { PreserveWhitespace = true };
-                unsigned.LoadXml(xml);
-                unsigned.DocumentElement.RemoveChild(unsigned.DocumentElement.LastChild);
                 XmlNode target = uri == "" ? unsigned : document.SelectSingleNode($"//*[@Id='{uri.Substring(1)}']");
                 Assert.Equal(reference.SelectSingleNode("ds:DigestValue", ns).InnerText, Convert.ToBase64String(SHA256.HashData(C14n(target))));
             }
@@ -136,9 +146,7 @@ namespace RSACryptoConsoleApp.Tests
         {
             Assert.StartsWith(expectedPrefix, url);
             int last = url.LastIndexOf('/');
-            string signature = url.Substring(last + 1).Replace('-', '+').Replace('_', '/');
-            signature = signature.PadRight(signature.Length + (4 - signature.Length % 4) % 4, '=');
-            return (Encoding.UTF8.GetBytes(url.Substring(0, last).Replace("https://", "")), Convert.FromBase64String(signature));
+            return (Encoding.UTF8.GetBytes(url.Substring(0, last).Replace("https://", "")), Base64UrlEncoder.DecodeBytes(url.Substring(last + 1)));
         }
 
         [Fact]
