@@ -76,18 +76,17 @@ namespace CSR
                     List<string> partsDn = new List<string>();
 
                     // The DN order follows the order of the lines below; empty fields are skipped.
-                    // A value containing a comma or "=" breaks the X500DistinguishedName parse
-                    // unless it is quoted.
-                    if (!string.IsNullOrEmpty(inputData.CommonName)) partsDn.Add($"CN={inputData.CommonName}");
-                    if (!string.IsNullOrEmpty(inputData.CountryName)) partsDn.Add($"C={inputData.CountryName}");
-                    if (!string.IsNullOrEmpty(inputData.OrganizationName)) partsDn.Add($"O={inputData.OrganizationName}");
-                    if (!string.IsNullOrEmpty(inputData.SerialNumber)) partsDn.Add($"SERIALNUMBER={inputData.SerialNumber}");
-                    if (!string.IsNullOrEmpty(inputData.Surname)) partsDn.Add($"SN={inputData.Surname}");
-                    if (!string.IsNullOrEmpty(inputData.UniqueIdentifier)) partsDn.Add($"UID={inputData.UniqueIdentifier}");
+                    // Each value is quoted (QuoteDnValue), so a comma, "=" or quote in it stays part of the value.
+                    if (!string.IsNullOrEmpty(inputData.CommonName)) partsDn.Add($"CN={QuoteDnValue(inputData.CommonName)}");
+                    if (!string.IsNullOrEmpty(inputData.CountryName)) partsDn.Add($"C={QuoteDnValue(inputData.CountryName)}");
+                    if (!string.IsNullOrEmpty(inputData.OrganizationName)) partsDn.Add($"O={QuoteDnValue(inputData.OrganizationName)}");
+                    if (!string.IsNullOrEmpty(inputData.SerialNumber)) partsDn.Add($"SERIALNUMBER={QuoteDnValue(inputData.SerialNumber)}");
+                    if (!string.IsNullOrEmpty(inputData.Surname)) partsDn.Add($"SN={QuoteDnValue(inputData.Surname)}");
+                    if (!string.IsNullOrEmpty(inputData.UniqueIdentifier)) partsDn.Add($"UID={QuoteDnValue(inputData.UniqueIdentifier)}");
                     // givenName and organizationIdentifier are written as dotted OIDs, so the X500
                     // parser does not depend on a name for them.
-                    if (!string.IsNullOrEmpty(inputData.GivenName)) partsDn.Add($"2.5.4.42={inputData.GivenName}");
-                    if (!string.IsNullOrEmpty(inputData.OrganizationIdentifier)) partsDn.Add($"2.5.4.97={inputData.OrganizationIdentifier}");
+                    if (!string.IsNullOrEmpty(inputData.GivenName)) partsDn.Add($"2.5.4.42={QuoteDnValue(inputData.GivenName)}");
+                    if (!string.IsNullOrEmpty(inputData.OrganizationIdentifier)) partsDn.Add($"2.5.4.97={QuoteDnValue(inputData.OrganizationIdentifier)}");
 
                     // If every field is empty the DN string is empty.
                     string distinguishedName = string.Join(", ", partsDn);
@@ -250,6 +249,9 @@ namespace CSR
         }
 
 
+
+        // Quoted DN value; a quote inside it is doubled.
+        private static string QuoteDnValue(string value) => "\"" + value.Replace("\"", "\"\"") + "\"";
 
         // Kodowanie danych do Base64 (bez nagłówków PEM)
         private static string PemEncode(byte[] data, string label)

@@ -217,7 +217,7 @@ namespace RSACryptoConsoleApp
 
                             string serialCertificate = certificate.SerialNumber;
                             // Returns null for a non-RSA certificate;
-                            // BuildCertificateVerificationUrl only prints a message for null.
+                            // BuildCertificateVerificationUrl throws CryptographicException for null.
                             rsaPrivateKey = certificate.GetRSAPrivateKey();
 
                             var optionsOff = new KSeF.Client.Api.Services.KSeFClientOptions

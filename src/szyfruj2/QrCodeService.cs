@@ -14,8 +14,8 @@ namespace szyfruj2
         /// </summary>
         public byte[] GenerateQrCode(string payloadUrl, int pixelsPerModule = 20, int qrCodeSize = 300)
         {
-            QRCodeGenerator qrGenerator = new QRCodeGenerator();
-            QRCodeData qrCodeData = qrGenerator.CreateQrCode(payloadUrl, QRCodeGenerator.ECCLevel.Default);
+            using QRCodeGenerator qrGenerator = new QRCodeGenerator();
+            using QRCodeData qrCodeData = qrGenerator.CreateQrCode(payloadUrl, QRCodeGenerator.ECCLevel.Default);
 
             var moduleSize = qrCodeData.ModuleMatrix.Count;
             // Module size can be fractional, e.g. 300 px over 33 modules gives about 9.09 px per
@@ -23,7 +23,7 @@ namespace szyfruj2
             var scale = (float)qrCodeSize / moduleSize;
 
             var info = new SKImageInfo(qrCodeSize, qrCodeSize);
-            var surface = SKSurface.Create(info);
+            using var surface = SKSurface.Create(info);
             var canvas = surface.Canvas;
 
             var skiaCanvas = new SkiaCanvas 
@@ -50,8 +50,8 @@ namespace szyfruj2
                 }
             }
 
-            var image = surface.Snapshot();
-            var data = image.Encode(SKEncodedImageFormat.Jpeg, 100);
+            using var image = surface.Snapshot();
+            using var data = image.Encode(SKEncodedImageFormat.Jpeg, 100);
             return data.ToArray();
         }
 
@@ -61,9 +61,9 @@ namespace szyfruj2
         /// </summary>
         public byte[] ResizePng(byte[] pngBytes, int targetWidth, int targetHeight)
         {
-            var bitmap = SKBitmap.Decode(pngBytes);
+            using var bitmap = SKBitmap.Decode(pngBytes);
             var info = new SKImageInfo(targetWidth, targetHeight);
-            var surface = SKSurface.Create(info);
+            using var surface = SKSurface.Create(info);
             
             var skiaCanvas = new SkiaCanvas { Canvas = surface.Canvas };
             skiaCanvas.SetDisplayScale(1f);
@@ -72,8 +72,8 @@ namespace szyfruj2
 
             skiaCanvas.DrawImage(maliImage, 0, 0, targetWidth, targetHeight);
 
-            var image = surface.Snapshot();
-            var data = image.Encode(SKEncodedImageFormat.Jpeg, 100);
+            using var image = surface.Snapshot();
+            using var data = image.Encode(SKEncodedImageFormat.Jpeg, 100);
             return data.ToArray();
         }
 
@@ -83,7 +83,7 @@ namespace szyfruj2
         /// </summary>
         public byte[] AddLabelToQrCode(byte[] qrPng, string label, int fontSizePx = 14)
         {
-            var bitmap = SKBitmap.Decode(qrPng);
+            using var bitmap = SKBitmap.Decode(qrPng);
             IImage iimage = new SkiaImage(bitmap);
 
             int width = bitmap.Width;
@@ -91,7 +91,8 @@ namespace szyfruj2
 
             var font = new Microsoft.Maui.Graphics.Font("Arial", fontSizePx);
             // A 1×1 surface is enough here, since it is used only to measure the text.
-            var measureCanvas = new SkiaCanvas { Canvas = SKSurface.Create(new SKImageInfo(1, 1)).Canvas };
+            using var measureSurface = SKSurface.Create(new SKImageInfo(1, 1));
+            var measureCanvas = new SkiaCanvas { Canvas = measureSurface.Canvas };
             measureCanvas.SetDisplayScale(1f);
             measureCanvas.Font = font;
             measureCanvas.FontSize = fontSizePx;
@@ -99,7 +100,7 @@ namespace szyfruj2
             float textHeight = textSize.Height + 4; 
 
             var info = new SKImageInfo(width, height + (int)textHeight);
-            var surface = SKSurface.Create(info);
+            using var surface = SKSurface.Create(info);
             
             var skiaCanvas = new SkiaCanvas { Canvas = surface.Canvas };
             skiaCanvas.SetDisplayScale(1f);
@@ -115,8 +116,8 @@ namespace szyfruj2
             var rect = new RectF(0, height, width, textHeight);
             skiaCanvas.DrawString(label, rect, HorizontalAlignment.Center, VerticalAlignment.Center);
 
-            var image = surface.Snapshot();
-            var data = image.Encode(SKEncodedImageFormat.Jpeg, 100);
+            using var image = surface.Snapshot();
+            using var data = image.Encode(SKEncodedImageFormat.Jpeg, 100);
             return data.ToArray();
         }
     }

@@ -196,6 +196,26 @@ namespace RSACryptoConsoleApp.Tests
         }
 
         [Fact]
+        public void QrOffline_KeyFile_IsDecryptedWithThePasswordFromTheSettings()
+        {
+            var settings = (System.Configuration.ApplicationSettingsBase)typeof(XadesSigner).Assembly.GetType("ksef.Properties.Settings").GetProperty("Default").GetValue(null);
+            object configured = settings["KeyFilePassword"];
+            settings["KeyFilePassword"] = "Inne!Haslo-2";
+            try
+            {
+                using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+                File.WriteAllText(P("k.key"), key.ExportEncryptedPkcs8PrivateKeyPem("Inne!Haslo-2",
+                    new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 1000)));
+                Run("qr_offline", P("k.key"), "TEST2", "01F2", "5265877635", Hash, P("off.jpg"), "");
+                Assert.True(File.Exists(P("off.jpg")));
+            }
+            finally
+            {
+                settings["KeyFilePassword"] = configured;
+            }
+        }
+
+        [Fact]
         public void Rsa_EncryptsTheFileWithOaepSha256ForTheCertificate()
         {
             using var key = RSA.Create(2048);
@@ -231,7 +251,7 @@ namespace RSACryptoConsoleApp.Tests
         public void Csr_WritesAVerifiedRequestAndTheMatchingKey()
         {
             File.WriteAllText(P("in.json"), "{\"commonName\":\"Jan Kowalski\",\"countryName\":\"PL\",\"givenName\":\"Jan\",\"surname\":\"Kowalski\","
-                + "\"serialNumber\":\"PNOPL-80010112345\",\"organizationIdentifier\":\"VATPL-5265877635\"}");
+                + "\"serialNumber\":\"PNOPL-80010112345\",\"organizationIdentifier\":\"VATPL-5265877635\",\"organizationName\":\"Firma \\\"Alfa\\\", Sp. z o.o.\"}");
 
             Run("csr", P("in.json"), P("out.csr"), P("out.key"));
 
@@ -244,6 +264,7 @@ namespace RSACryptoConsoleApp.Tests
             Assert.Equal("Jan", subject["2.5.4.42"]);
             Assert.Equal("VATPL-5265877635", subject["2.5.4.97"]);
             Assert.Equal("PNOPL-80010112345", subject["2.5.4.5"]);
+            Assert.Equal("Firma \"Alfa\", Sp. z o.o.", subject["2.5.4.10"]);
 
             using var key = ECDsa.Create();
             key.ImportPkcs8PrivateKey(File.ReadAllBytes(P("out.key")), out _);

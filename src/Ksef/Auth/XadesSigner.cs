@@ -29,8 +29,8 @@ namespace Ksef.Auth
         /// </summary>
         public static string SignEcdsaSha256(string xmlString, string pemCertificate, byte[] privateKeyBytes)
         {
-            var cert = LoadCertificateFromPem(pemCertificate);
-            var ecdsaPrivateKey = LoadEcdsaPrivateKeyFromBinary(privateKeyBytes);
+            using var cert = LoadCertificateFromPem(pemCertificate);
+            using var ecdsaPrivateKey = LoadEcdsaPrivateKeyFromBinary(privateKeyBytes);
 
             return SignInternal(
                 xmlString,
@@ -46,8 +46,8 @@ namespace Ksef.Auth
         /// </summary>
         public static string SignEcdsaSha256(string xmlString, string pemCertificate, string encryptedPemEcdsaPrivateKey, string privateKeyPassword = null)
         {
-            var cert = LoadCertificateFromPem(pemCertificate);
-            var ecdsaPrivateKey = LoadEcdsaPrivateKeyFromPem(encryptedPemEcdsaPrivateKey, privateKeyPassword);
+            using var cert = LoadCertificateFromPem(pemCertificate);
+            using var ecdsaPrivateKey = LoadEcdsaPrivateKeyFromPem(encryptedPemEcdsaPrivateKey, privateKeyPassword);
 
             return SignInternal(
                 xmlString,
@@ -402,7 +402,7 @@ namespace Ksef.Auth
 
             var signingTime = xmlDoc.CreateElement("xades", "SigningTime", "http://uri.etsi.org/01903/v1.3.2#");
             // UTC with whole seconds, written with a literal Z suffix.
-            signingTime.InnerText = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            signingTime.InnerText = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
             signedSigProps.AppendChild(signingTime);
 
             var signingCert = xmlDoc.CreateElement("xades", "SigningCertificate", "http://uri.etsi.org/01903/v1.3.2#");

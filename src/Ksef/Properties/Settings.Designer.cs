@@ -11,5 +11,13 @@ namespace ksef.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        public string KeyFilePassword {
+            get {
+                return ((string)(this["KeyFilePassword"]));
+            }
+        }
     }
 }

@@ -105,7 +105,7 @@ namespace KSeF.Client.Api.Services
             {
                 throw new CryptographicException("Błąd deszyfrowania klucza. Najprawdopodobniej podano nieprawidłowe hasło.", ex);
             }
-            catch (Exception ex) when (ex is FileNotFoundException || ex is IOException)
+            catch (Exception ex) when ((ex is FileNotFoundException || ex is IOException) && !(ex is PemException))
             {
                 throw;
             }

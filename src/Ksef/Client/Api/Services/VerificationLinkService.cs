@@ -122,11 +122,9 @@ namespace KSeF.Client.Api.Services
 
                     if (!(privateKeyInfo is RsaPrivateCrtKeyParameters))
                     {
-                        Console.WriteLine("Błąd: Podany plik DER nie zawiera klucza prywatnego RSA.");
+                        throw new CryptographicException("Błąd: Podany plik DER nie zawiera klucza prywatnego RSA.");
                     }
 
-                    // This cast throws InvalidCastException for a non-RSA key, because the check
-                    // above only prints a message.
                     var privateKeyParams = (RsaPrivateCrtKeyParameters)privateKeyInfo;
 
                     RSAParameters rsaParams = new RSAParameters
@@ -158,8 +156,8 @@ namespace KSeF.Client.Api.Services
                     {
                         if (extension.Equals(".key", StringComparison.OrdinalIgnoreCase))
                         {
-                            // .key files are read as encrypted PEM with this fixed password.
-                            privateKeyParams = PrivateKeyDecoder.DecryptPrivateKeyFromFile(privateKey, "1234567890!Abcd");
+                            // .key files are read as encrypted PEM with the KeyFilePassword setting (App.config).
+                            privateKeyParams = PrivateKeyDecoder.DecryptPrivateKeyFromFile(privateKey, ksef.Properties.Settings.Default.KeyFilePassword);
                         }
                         else
                         {
@@ -201,7 +199,7 @@ namespace KSeF.Client.Api.Services
 
                     // 3. Długość składowej w bajtach wyliczona dynamicznie z krzywej (dla P-256: 32)
                     int fieldSize = ((ECPrivateKeyParameters)privateKeyParams).Parameters.Curve.FieldSize;
-                    int componentSize = fieldSize / 8;
+                    int componentSize = (fieldSize + 7) / 8;
 
                     byte[] rBytesArray = r.ToByteArrayUnsigned();
                     byte[] sBytesArray = s.ToByteArrayUnsigned();
@@ -225,11 +223,9 @@ namespace KSeF.Client.Api.Services
                 }
             }
 
-            // Messages only: a null key or a key under 2048 bits still reaches KeySize/SignHash,
-            // and a null key throws NullReferenceException there.
             if (rsaPrivateKey == null)
             {
-                Console.WriteLine("Błąd: Klucz prywatny w certyfikacie nie jest kluczem RSA.");
+                throw new CryptographicException("Błąd: Klucz prywatny w certyfikacie nie jest kluczem RSA.");
             }
 
             // Weryfikacja długości klucza RSA (wymagane min. 2048 bitów -> 256 bajtów)
