@@ -233,8 +233,17 @@ namespace RSACryptoConsoleApp.Tests
         [InlineData("pk_decode_base64")]
         public void PkDecode_WritesTheDecryptedKeyAsDerAndRejectsAWrongPassword(string command)
         {
-            using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            string pem = key.ExportEncryptedPkcs8PrivateKeyPem("Tajne!Haslo1", new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 1000));
+            // A fixed key: with a fresh salt, about one wrong password in 250 decrypts to valid CBC padding
+            // and is then reported as malformed PEM. For this one "zle-haslo" always fails on padding.
+            const string pem = "-----BEGIN ENCRYPTED PRIVATE KEY-----\n"
+                + "MIHsMFcGCSqGSIb3DQEFDTBKMCkGCSqGSIb3DQEFDDAcBAhRCpiWHZNiVwICA+gw\n"
+                + "DAYIKoZIhvcNAgkFADAdBglghkgBZQMEASoEEPbt5lKeCqcSdd32Z0xDzt0EgZAz\n"
+                + "hDs+Z8VI5gb0d8PaeNzUOwwe10A/fvkkm+jfEYY/xbFZ/0bqVdeC8zVNgOySBHev\n"
+                + "V82TLBQFwMzb2Z9pGi1MxbheZRlNtWUsfF9pnI9Csu4aWol4UnFKYLdFpV8y/19q\n"
+                + "jLUepUx98uYo5xPgAu9zAckSv3Z2l2AtlJA7Y2UdCWvUQNev9qC2BjreAPBi1KI=\n"
+                + "-----END ENCRYPTED PRIVATE KEY-----\n";
+            using var key = ECDsa.Create();
+            key.ImportFromEncryptedPem(pem, "Tajne!Haslo1");
             File.WriteAllText(P("enc.pem"), pem);
             string source = command == "pk_decode" ? P("enc.pem") : Convert.ToBase64String(Encoding.UTF8.GetBytes(pem));
             string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
