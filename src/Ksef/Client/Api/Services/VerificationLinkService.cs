@@ -246,6 +246,8 @@ namespace KSeF.Client.Api.Services
             // SignHash expects a precomputed SHA-256 digest, which matches what ECDSA signs, and
             // PSS padding is used.
             signature = rsaPrivateKey.SignHash(dataToSign2, HashAlgorithmName.SHA256, signerPad2);
+            // Only the key read from a .rsa file belongs to this method; a passed-in key stays with its caller.
+            if (privateKey != "") rsaPrivateKey.Dispose();
 
             // Konwersja podpisu binarnego na string Base64
             signatureBase64 = Convert.ToBase64String(signature);
