@@ -33,10 +33,10 @@ namespace RSACryptoConsoleApp
             {
                 case "email":
 
-                    // args[1] is taken as "host:port"; from starts as the whole string and is
+                    // args[1] is taken as "host:port"; host starts as the whole string and is
                     // replaced by the host part only when a colon is present.
                     string SmtpServer = args[1];
-                    string from = args[1];
+                    string host = args[1];
                     // Stays 587 when no port is given; if the port text does not parse,
                     // int.TryParse sets port to 0.
                     int port = 587;
@@ -47,12 +47,12 @@ namespace RSACryptoConsoleApp
                         // Split on ':' yields more than two parts for extra colons; only parts 0
                         // and 1 are used and the rest are ignored.
                         if(splitPort.Length >1) { 
-                            from = splitPort[0];
+                            host = splitPort[0];
                             int.TryParse(splitPort[1], out port);
                         }
                     }
 
-                    string to = args[2];
+                    string sender = args[2];
                     // Code page 1250 is used to decode the Base64 password and subject and to read
                     // and write the body and error files, so the callers must encode with that
                     // same code page.
@@ -60,24 +60,24 @@ namespace RSACryptoConsoleApp
                     // args[5] is Base64 of the password bytes in code page 1250, not the plain
                     // password.
                     string pass = Enc.GetString(FromBase64String(args[5]));
-                    string UserName = args[3];
+                    string recipients = args[3];
          
                     try
                     {
                         string bodyHtml = File.ReadAllText(args[7], Enc);
                         // path zwykły tekst
-                        string bodyPath = ""; ;
+                        string attachmentList = "";
                         // args[8] must still be present even when empty; an empty string means
-                        // there is no plain-text body.
+                        // there are no attachments.
                         if (args[8].Length>0 && File.Exists(args[8]))
                         {
-                            bodyPath = File.ReadAllText(args[8], Enc);
+                            attachmentList = File.ReadAllText(args[8], Enc);
                         }
                         string subject = Enc.GetString(FromBase64String(args[6]));
-                        string attachmentPath = args[4]; // Opcjonalna ścieżka do pliku
-                        // The host part from args[1] is passed as the from argument; args[10] is
+                        string replyTo = args[4]; // Opcjonalny adres do odpowiedzi
+                        // The host part from args[1] is passed as the host argument; args[10] is
                         // required as well, so this operation needs at least 11 arguments.
-                        SendMail.WyslijEmail(from, port, to, pass, UserName, subject, bodyHtml, attachmentPath, bodyPath, args[10]);
+                        SendMail.WyslijEmail(host, port, sender, pass, recipients, subject, bodyHtml, replyTo, attachmentList, args[10]);
                         Console.WriteLine("E-mail został wysłany pomyślnie.");
                     }
                     catch (Exception ex)
