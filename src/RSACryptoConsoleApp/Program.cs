@@ -128,8 +128,8 @@ namespace RSACryptoConsoleApp
 
                     // args[2] is Base64 of the UTF-8 password text used to decrypt the PEM key in
                     // file args[1].
-                    string privateKeyB64 = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(args[2]));
-                    var privateKey = PrivateKeyDecoder.DecryptPrivateKeyFromFile(args[1], privateKeyB64);
+                    string password = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(args[2]));
+                    var privateKey = PrivateKeyDecoder.DecryptPrivateKeyFromFile(args[1], password);
                     // The decrypted key is written as unencrypted PKCS#8 DER to args[3].
                     PrivateKeyDecoder.SaveRawPrivateKeyBytes(privateKey, args[3]);
                     return;
@@ -139,13 +139,13 @@ namespace RSACryptoConsoleApp
 
                     // As in pk_decode, except that args[1] holds the PEM text itself, also
                     // Base64-encoded UTF-8, instead of a file path.
-                    string privateKeyB64UTF8 = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(args[2]));
+                    string passwordUTF8 = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(args[2]));
 
-                    var privateKeyBase64 = PrivateKeyDecoder.DecryptPrivateKeyFromString(
+                    var privateKeyFromBase64 = PrivateKeyDecoder.DecryptPrivateKeyFromString(
                                 System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(args[1])),
-                               privateKeyB64UTF8);
+                               passwordUTF8);
 
-                    PrivateKeyDecoder.SaveRawPrivateKeyBytes(privateKeyBase64, args[3]);
+                    PrivateKeyDecoder.SaveRawPrivateKeyBytes(privateKeyFromBase64, args[3]);
                     return;
 
 
@@ -225,11 +225,11 @@ namespace RSACryptoConsoleApp
                                 BaseUrl = KsefEnviromentsUris(args[2])
                             };
 
-                            KSeF.Client.Api.Services.VerificationLinkService vService1 = new KSeF.Client.Api.Services.VerificationLinkService(optionsOff);
+                            KSeF.Client.Api.Services.VerificationLinkService vServiceOff = new KSeF.Client.Api.Services.VerificationLinkService(optionsOff);
                             // PFX argument layout: args[3] seller NIP, args[4] invoice hash,
                             // args[5] output file, args[6] context value (an empty string falls
                             // back to the NIP).
-                            string urlOnline1 = vService1.BuildCertificateVerificationUrl(
+                            string urlOffline = vServiceOff.BuildCertificateVerificationUrl(
                                 args[3],
                                 KSeF.Client.Api.Services.ContextIdentifierType.Nip, 
                                 args[6] == "" ? args[3] : args[6],
@@ -241,7 +241,7 @@ namespace RSACryptoConsoleApp
                             );
 
                             QrCodeService qrOffline = new QrCodeService();
-                            var qrBytesOff = qrOffline.GenerateQrCode(urlOnline1, 20, 300);
+                            var qrBytesOff = qrOffline.GenerateQrCode(urlOffline, 20, 300);
 
                             File.WriteAllBytes(args[5], qrBytesOff);
 
@@ -253,11 +253,11 @@ namespace RSACryptoConsoleApp
                                 BaseUrl = KsefEnviromentsUris(args[2])
                             };
 
-                            KSeF.Client.Api.Services.VerificationLinkService vService2 = new KSeF.Client.Api.Services.VerificationLinkService(optionsOff);
+                            KSeF.Client.Api.Services.VerificationLinkService vServiceOff = new KSeF.Client.Api.Services.VerificationLinkService(optionsOff);
                             // Key-file argument layout, shifted by one because of the serial
                             // number: args[3] serial, args[4] NIP, args[5] hash, args[6] output,
                             // args[7] context value.
-                            string urlOnline2 = vService2.BuildCertificateVerificationUrl(
+                            string urlOffline = vServiceOff.BuildCertificateVerificationUrl(
                                 args[4],
                                 KSeF.Client.Api.Services.ContextIdentifierType.Nip, 
                                 args[7] == "" ? args[4] : args[7],
@@ -269,7 +269,7 @@ namespace RSACryptoConsoleApp
                             );
 
                             QrCodeService qrOffline = new QrCodeService();
-                            var qrBytesOff = qrOffline.GenerateQrCode(urlOnline2, 20, 300);
+                            var qrBytesOff = qrOffline.GenerateQrCode(urlOffline, 20, 300);
 
                             File.WriteAllBytes(args[6], qrBytesOff);
 
