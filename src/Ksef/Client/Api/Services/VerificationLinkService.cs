@@ -140,11 +140,9 @@ namespace KSeF.Client.Api.Services
                     };
 
 
-                    // 3. Utworzenie obiektu RSA (np. RSACng)
-                    var rsa = RSA.Create();
-                    rsa.ImportParameters(rsaParams);
-
-                    rsaPrivateKey = rsa;
+                    // Utworzenie obiektu RSA (np. RSACng)
+                    rsaPrivateKey = RSA.Create();
+                    rsaPrivateKey.ImportParameters(rsaParams);
 
                 }
                 else
@@ -197,17 +195,17 @@ namespace KSeF.Client.Api.Services
                     BigInteger s = bSignature[1];
 
 
-                    // 3. Długość składowej w bajtach wyliczona dynamicznie z krzywej (dla P-256: 32)
+                    // Długość składowej w bajtach wyliczona dynamicznie z krzywej (dla P-256: 32)
                     int fieldSize = ((ECPrivateKeyParameters)privateKeyParams).Parameters.Curve.FieldSize;
                     int componentSize = (fieldSize + 7) / 8;
 
                     byte[] rBytesArray = r.ToByteArrayUnsigned();
                     byte[] sBytesArray = s.ToByteArrayUnsigned();
 
-                    // 4. Zgodna z P1363 inicjalizacja zerami
+                    // Zgodna z P1363 inicjalizacja zerami
                     signature = new byte[componentSize * 2];
 
-                    // 5. Wyrównanie do prawej (uzupełnienie zerami z lewej)
+                    // Wyrównanie do prawej (uzupełnienie zerami z lewej)
                     int rOffset = componentSize - rBytesArray.Length;
                     Buffer.BlockCopy(rBytesArray, 0, signature, rOffset, rBytesArray.Length);
 
@@ -235,17 +233,16 @@ namespace KSeF.Client.Api.Services
             }
 
             // Utworzenie skrótu SHA-256 z ciągu tekstowego URL
-            byte[] dataToSign2;
+            byte[] dataToSign;
             using (var sha256 = System.Security.Cryptography.SHA256.Create())
             {
-                dataToSign2 = sha256.ComputeHash(Encoding.UTF8.GetBytes(urlToSign));
+                dataToSign = sha256.ComputeHash(Encoding.UTF8.GetBytes(urlToSign));
             }
 
             // Wygenerowanie podpisu RSASSA-PSS
-            RSASignaturePadding signerPad2 = RSASignaturePadding.Pss;
             // SignHash expects a precomputed SHA-256 digest, which matches what ECDSA signs, and
             // PSS padding is used.
-            signature = rsaPrivateKey.SignHash(dataToSign2, HashAlgorithmName.SHA256, signerPad2);
+            signature = rsaPrivateKey.SignHash(dataToSign, HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
             // Only the key read from a .rsa file belongs to this method; a passed-in key stays with its caller.
             if (privateKey != "") rsaPrivateKey.Dispose();
 
@@ -253,7 +250,7 @@ namespace KSeF.Client.Api.Services
             signatureBase64 = Convert.ToBase64String(signature);
 
             // ---------------------------------------------------------
-            // 4. Wypisanie podpisu
+            // Wypisanie podpisu
             // ---------------------------------------------------------
             Console.WriteLine("\n---------------------------------------------------");
             Console.WriteLine("Podpis cyfrowy (RSASSA-PSS, Base64):");
