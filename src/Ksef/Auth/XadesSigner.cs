@@ -80,7 +80,7 @@ namespace Ksef.Auth
             // A fresh Id is used per call. QualifyingProperties/@Target below points to it.
             var signatureId = "Signature-" + Guid.NewGuid();
 
-            // 1. Referencja do dokumentu
+            // Referencja do dokumentu
             var documentReference = new Reference { Uri = "" };
             // An empty Uri selects the whole document, and the signature is appended inside the
             // root later. The enveloped transform removes that signature again before digesting,
@@ -96,7 +96,7 @@ namespace Ksef.Auth
             // CreateSignedProperties always sets Id, so this attribute is never missing.
             var targetId = signedProperties.Attributes["Id"].Value;
 
-            // 4. Embedded in ds:Object (DataObject)
+            // Embedded in ds:Object (DataObject)
             var dataObject = new DataObject();
             // The temporary parent exists only so ChildNodes yields an XmlNodeList holding just
             // SignedProperties. That is the type DataObject.Data accepts.
@@ -116,7 +116,7 @@ namespace Ksef.Auth
             xadesReference.AddTransform(new XmlDsigExcC14NTransform());
             signedXml.AddReference(xadesReference);
 
-            // 5. KeyInfo
+            // KeyInfo
             var keyInfo = new KeyInfo();
             // Embeds the signing certificate so a verifier can take the public key from the
             // signature itself.
