@@ -18,11 +18,11 @@ namespace EmailSenderApp
         {
             string emailClean = (emailNadawcy ?? "").Trim();
             string displayNameStr = null;
-            int ltr = emailClean.IndexOf(" (");
-            if (ltr > 0 && emailClean.EndsWith(")"))
+            int openParen = emailClean.IndexOf(" (");
+            if (openParen > 0 && emailClean.EndsWith(")"))
             {
-                displayNameStr = emailClean.Substring(ltr + 2, emailClean.Length - ltr - 3).Trim();
-                emailClean = emailClean.Substring(0, ltr).Trim();
+                displayNameStr = emailClean.Substring(openParen + 2, emailClean.Length - openParen - 3).Trim();
+                emailClean = emailClean.Substring(0, openParen).Trim();
             }
 
             using (SmtpClient klient = new SmtpClient(host, port))

@@ -68,9 +68,9 @@ namespace szyfruj2
             var skiaCanvas = new SkiaCanvas { Canvas = surface.Canvas };
             skiaCanvas.SetDisplayScale(1f);
 
-            IImage maliImage = new SkiaImage(bitmap);
+            IImage mauiImage = new SkiaImage(bitmap);
 
-            skiaCanvas.DrawImage(maliImage, 0, 0, targetWidth, targetHeight);
+            skiaCanvas.DrawImage(mauiImage, 0, 0, targetWidth, targetHeight);
 
             using var image = surface.Snapshot();
             using var data = image.Encode(SKEncodedImageFormat.Jpeg, 100);
